@@ -1,0 +1,27 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace JoinInLauncherDummy
+{
+    internal class Dummy
+    {
+        private static void Main(string[] args)
+        {
+            // BaseDirectory ends with a separator, so plain concatenation forms the path.
+            string path = AppDomain.CurrentDomain.BaseDirectory + "Application\\JoinInLauncher.exe";
+            if (!new FileInfo(path).Exists)
+            {
+                return;
+            }
+
+            var argument = "";
+            // Arguments are joined with single spaces, unquoted, leaving one trailing space.
+            foreach (string item in args)
+            {
+                argument += item + " ";
+            }
+            Process.Start(path, argument);
+        }
+    }
+}

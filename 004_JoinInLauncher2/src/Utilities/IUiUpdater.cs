@@ -1,0 +1,10 @@
+namespace JoinInLauncher2.Utilities
+{
+    /// <summary>
+    /// Shows progress text to the user.
+    /// </summary>
+    public interface IUiUpdater
+    {
+        void UpdateMessageBox(string message);
+    }
+}
