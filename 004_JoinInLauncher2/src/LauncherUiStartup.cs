@@ -1,6 +1,6 @@
 using System;
 using System.IO;
-using JoinInLauncher2.Common.Resources.Constants;
+using static JoinInLauncher2.Common.Resources.Constants;
 using JoinInLauncher2.Common.Utilities;
 using JoinInLauncher2.Utilities;
 

@@ -1,6 +1,6 @@
 using JoinInLauncher2.Common.DataModels;
 using JoinInLauncher2.Common.ExtensionClasses;
-using JoinInLauncher2.Common.Resources.Constants;
+using static JoinInLauncher2.Common.Resources.Constants;
 using JoinInLauncher2.Common.Services;
 using JoinInLauncher2.Common.Utilities;
 using Newtonsoft.Json.Linq;

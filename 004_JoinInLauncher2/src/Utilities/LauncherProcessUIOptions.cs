@@ -1,4 +1,4 @@
-using JoinInLauncher2.Common.Resources.Constants;
+using static JoinInLauncher2.Common.Resources.Constants;
 
 namespace JoinInLauncher2.Utilities
 {
