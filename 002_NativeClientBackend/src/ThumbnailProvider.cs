@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using System.Drawing.Imaging;
 using System.IO;
 
 namespace NativeClientBackend
@@ -32,9 +33,12 @@ namespace NativeClientBackend
                 double scale = Math.Min((double)width / image.Width, (double)height / image.Height);
                 var thumbnail = new Bitmap(Math.Max(1, (int)Math.Round(image.Width * scale)), Math.Max(1, (int)Math.Round(image.Height * scale)));
                 using (var g = Graphics.FromImage(thumbnail))
+                using (var edges = new ImageAttributes())
                 {
                     g.InterpolationMode = InterpolationMode.HighQualityBicubic;
-                    g.DrawImage(image, 0, 0, thumbnail.Width, thumbnail.Height);
+                    // Mirrored edges keep the border pixels from fading into transparency.
+                    edges.SetWrapMode(WrapMode.TileFlipXY);
+                    g.DrawImage(image, new Rectangle(0, 0, thumbnail.Width, thumbnail.Height), 0, 0, image.Width, image.Height, GraphicsUnit.Pixel, edges);
                 }
                 return thumbnail;
             }
