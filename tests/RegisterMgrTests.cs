@@ -17,8 +17,7 @@ public class RegisterMgrTests
     {
         var browser = Path.Combine(dir, "Join-In", "Application", "joininbrowser.exe");
         Directory.CreateDirectory(Path.GetDirectoryName(browser)!);
-        File.WriteAllText(browser, "#!/bin/sh\necho 0123456789abcdef\n");
-        File.SetUnixFileMode(browser, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        File.Copy(Path.Combine(Support.Root, "stubs", "joininbrowser", "joininbrowser.exe"), browser);
     }
 
     private static (int Code, string Out, TimeSpan Took) Register(params string[] args)
