@@ -237,6 +237,7 @@ public sealed class NativeClientBackendTests : IDisposable
         inflated.ReadByte();
         var pixel = new byte[4];
         inflated.ReadExactly(pixel);
-        return (BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(16)), BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(20)), pixel);
+        var (width, height) = Support.PngSize(path);
+        return (width, height, pixel);
     }
 }

@@ -1,4 +1,3 @@
-using System.Buffers.Binary;
 using System.Diagnostics;
 using Xunit;
 
@@ -18,19 +17,13 @@ public class ScreenCaptureTests : IClassFixture<ScreenCaptureTests.PanelScreen>
 
     private (int Code, string Out) Capture(params string[] args) => Support.Run("mono", dir, args.Prepend(Exe));
 
-    private static (int Width, int Height) PngSize(string path)
-    {
-        var bytes = File.ReadAllBytes(path);
-        return (BinaryPrimitives.ReadInt32BigEndian(bytes.AsSpan(16)), BinaryPrimitives.ReadInt32BigEndian(bytes.AsSpan(20)));
-    }
-
     [Fact]
     public void CoordinatesMode_SavesThatRectangle()
     {
         var (code, _) = Capture("mode=coordinates", "left=10", "top=20", "right=310", "bottom=220", "-f", "a.png");
 
         Assert.Equal(0, code);
-        Assert.Equal((300, 200), PngSize(Path.Combine(dir, "a.png")));
+        Assert.Equal((300, 200), Support.PngSize(Path.Combine(dir, "a.png")));
     }
 
     [Fact]
@@ -61,7 +54,7 @@ public class ScreenCaptureTests : IClassFixture<ScreenCaptureTests.PanelScreen>
         try
         {
             Assert.Equal(0, Capture().Code);
-            Assert.Equal((50, 40), PngSize(Path.Combine(dir, "settings.png")));
+            Assert.Equal((50, 40), Support.PngSize(Path.Combine(dir, "settings.png")));
         }
         finally
         {
@@ -83,7 +76,7 @@ public class ScreenCaptureTests : IClassFixture<ScreenCaptureTests.PanelScreen>
         var (code, _) = Capture("mode=auto", "-f", "auto.png");
 
         Assert.Equal(0, code);
-        var (width, height) = PngSize(Path.Combine(dir, "auto.png"));
+        var (width, height) = Support.PngSize(Path.Combine(dir, "auto.png"));
         Assert.InRange(width, 396, 400);
         Assert.InRange(height, 296, 300);
         Capture("mode=coordinates", "left=140", "top=110", $"right={140 + width}", $"bottom={110 + height}", "-f", "panel.png");
