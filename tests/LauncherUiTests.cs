@@ -194,4 +194,15 @@ public class LauncherUiTests
 
         Assert.Equal(blocked, new ThirdPartyBlockerTobii(Mock.Of<IErrorWindowDisplay>(), machineDetails.Object, registry.Object).IsBlocked());
     }
+
+    [Fact]
+    public void StartupUri_NamesAPageOfTheBuiltLauncher()
+    {
+        var startupUri = Regex.Match(File.ReadAllText(Path.Combine(Support.Root, "004_JoinInLauncher2", "src", "App.xaml")), "StartupUri=\"([^\"]+)\"").Groups[1].Value;
+        var assembly = new System.Runtime.Loader.AssemblyLoadContext(null, true)
+            .LoadFromAssemblyPath(Path.Combine(Support.Output("004_JoinInLauncher2", "net10.0-windows"), "JoinInLauncher.dll"));
+        using var resources = new System.Resources.ResourceReader(assembly.GetManifestResourceStream("JoinInLauncher.g.resources")!);
+
+        Assert.Contains(Path.ChangeExtension(startupUri, ".baml").ToLowerInvariant(), resources.Cast<System.Collections.DictionaryEntry>().Select(x => (string)x.Key));
+    }
 }
