@@ -100,6 +100,9 @@ public sealed class NativeClientBackendTests : IDisposable
         var missing = Ask("GetDirContents", new { SpecialDir = false, Directory = Path.Combine(temp, "missing") });
         Assert.False(Result(missing));
         Assert.Equal("Folder not found", (string?)missing["Body"]!["Description"]);
+        var empty = Ask("GetDirContents", new { SpecialDir = false, Directory = "" });
+        Assert.False(Result(empty));
+        Assert.Equal("Invalid path", (string?)empty["Body"]!["Description"]);
 
         var select = Ask("SelectFiles", new { Files = new[] { "note.txt" } });
         Assert.Equal("SelectFilesResponse", (string?)select["Header"]);
@@ -136,10 +139,12 @@ public sealed class NativeClientBackendTests : IDisposable
     [Fact]
     public void ThumbnailsAreAnsweredAtOnceThenLoadedAsPngs()
     {
+        WriteBmp(Path.Combine(pics, "ä.bmp"), 4, 4);
+        WriteBmp(Path.Combine(pics, "ö.bmp"), 4, 4);
         Ask("GetDirContents", new { SpecialDir = false, Directory = pics });
-        var answer = Ask("GetThumbnails", new { Files = new[] { "wide.bmp", "note.txt" } });
+        var answer = Ask("GetThumbnails", new { Files = new[] { "wide.bmp", "note.txt", "ä.bmp", "ö.bmp" } });
         Assert.Equal("GetThumbnailsResponse", (string?)answer["Header"]);
-        Assert.Equal("2 thumbnails requested", (string?)answer["Body"]!["Description"]);
+        Assert.Equal("4 thumbnails requested", (string?)answer["Body"]!["Description"]);
 
         var loaded = Next();
         Assert.Equal("LoadedThumbnails", (string?)loaded["Header"]);
@@ -149,6 +154,8 @@ public sealed class NativeClientBackendTests : IDisposable
         Assert.Equal(new byte[] { 255, 0, 0, 255 }, pixel);
         Assert.Equal("Icon_.txt.png", (string?)names["note.txt"]);
         Assert.True(File.Exists(Path.Combine(ThumbnailDir, "Icon_.txt.png")));
+        // Paths that differ only in non-ASCII characters get previews of their own.
+        Assert.NotEqual((string?)names["ä.bmp"], (string?)names["ö.bmp"]);
     }
 
     [Fact]

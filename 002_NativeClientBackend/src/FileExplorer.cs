@@ -31,8 +31,8 @@ namespace NativeClientBackend
         private Stack<string> NextDirs;
         private string _LastError;
         /// <summary>
-        /// Matched by substring, so any fragment such as ".jp" or "g,." also counts as an image
-        /// type; the Length check only rules out the empty extension.
+        /// Matched as whole entries of the comma-separated list; the Length check rules out the
+        /// empty extension.
         /// </summary>
         private const string ImageFormats = ".png,.jpg,.jpeg,.gif,.tif,.tiff,.ico,.bmp,.jfif,.JPG,.PNG";
         private FileNode CurrentDirFiles;
@@ -42,11 +42,11 @@ namespace NativeClientBackend
         private const string VideoFormats = ".mp4,.avi,.wmv,.mkv";
         
         /// <summary>
-        /// Case-sensitive substring test: ".Jpg" is not an image, while ".JPG" and ".PNG" are
+        /// Case-sensitive test: ".Jpg" is not an image, while ".JPG" and ".PNG" are
         /// listed separately for that reason.
         /// </summary>
-        private bool IsImageType(string extension) => ImageFormats.Contains(extension) &&  extension.Length > 0;
-        private bool IsVideoType(string extension) => VideoFormats.Contains(extension) &&  extension.Length > 0;
+        private bool IsImageType(string extension) => ImageFormats.Split(',').Contains(extension) &&  extension.Length > 0;
+        private bool IsVideoType(string extension) => VideoFormats.Split(',').Contains(extension) &&  extension.Length > 0;
         public FileExplorer(string path, string thumbnailPath)
         {
             if (!Directory.Exists(path))
@@ -86,7 +86,17 @@ namespace NativeClientBackend
             {
                 foreach (var thumnail in Directory.EnumerateFiles(ThumbnailPath))
                 {
-                    File.Delete(thumnail);
+                    // A preview still in use stays; an exception here would end the process.
+                    try
+                    {
+                        File.Delete(thumnail);
+                    }
+                    catch (IOException)
+                    {
+                    }
+                    catch (UnauthorizedAccessException)
+                    {
+                    }
                 }
             }
         }
@@ -179,7 +189,11 @@ namespace NativeClientBackend
                 // the source changes.
                 if (!File.Exists(Path.Combine(ThumbnailPath, thumbnailFile)))
                 {
-                    IconProvider.GetIconForExtension(CurrentDirFiles[fileName].Type).ToBitmap().Save(Path.Combine(ThumbnailPath, thumbnailFile), ImageFormat.Png);
+                    using (Icon icon = IconProvider.GetIconForExtension(CurrentDirFiles[fileName].Type))
+                    using (Bitmap bitmap = icon.ToBitmap())
+                    {
+                        bitmap.Save(Path.Combine(ThumbnailPath, thumbnailFile), ImageFormat.Png);
+                    }
 
                 }
                 return thumbnailFile;
@@ -193,8 +207,10 @@ namespace NativeClientBackend
             var thumbnailFile = CreateMD5(sourcePath) + ".png";
             if (!File.Exists(Path.Combine(ThumbnailPath, thumbnailFile)))
             {
-                ThumbnailProvider.GetThumbnail(sourcePath, 256, 256, ThumbnailOptions.None)
-                    .Save(Path.Combine(ThumbnailPath, thumbnailFile), ImageFormat.Png);
+                using (Bitmap thumbnail = ThumbnailProvider.GetThumbnail(sourcePath, 256, 256, ThumbnailOptions.None))
+                {
+                    thumbnail.Save(Path.Combine(ThumbnailPath, thumbnailFile), ImageFormat.Png);
+                }
 
             }
             return thumbnailFile;
@@ -207,13 +223,17 @@ namespace NativeClientBackend
             {
                 if (!IsVideoType(CurrentDirFiles[fileName].Type))
                 {
-                    ThumbnailProvider.GetThumbnail(sourcePath, 256, 256, ThumbnailOptions.None)
-                        .Save(Path.Combine(ThumbnailPath, thumbnailFile), ImageFormat.Png);
+                    using (Bitmap thumbnail = ThumbnailProvider.GetThumbnail(sourcePath, 256, 256, ThumbnailOptions.None))
+                    {
+                        thumbnail.Save(Path.Combine(ThumbnailPath, thumbnailFile), ImageFormat.Png);
+                    }
                 }
                 else
                 {
-                    ThumbnailProvider.GetVideoThumbnail(sourcePath,256,256,ThumbnailOptions.None).
-                        Save(Path.Combine(ThumbnailPath,thumbnailFile),ImageFormat.Png);
+                    using (Bitmap thumbnail = ThumbnailProvider.GetVideoThumbnail(sourcePath,256,256,ThumbnailOptions.None))
+                    {
+                        thumbnail.Save(Path.Combine(ThumbnailPath,thumbnailFile),ImageFormat.Png);
+                    }
                 }
 
             }
@@ -240,9 +260,9 @@ namespace NativeClientBackend
             // Resolves relative names only when they are subfolders of the current directory;
             // other relative input is resolved against the process working directory by
             // GetFullPath.
-            newPath = ParsePath(newPath);
             try
             {
+                newPath = ParsePath(newPath);
                 // Files are read before any state changes, so a failing path leaves the current
                 // directory and history untouched.
                 FileNode files = GetDirFiles(newPath);
@@ -270,6 +290,14 @@ namespace NativeClientBackend
             {
                 _LastError = "Path is file";
             }
+            catch (ArgumentException)
+            {
+                _LastError = "Invalid path";
+            }
+            catch (NotSupportedException)
+            {
+                _LastError = "Invalid path";
+            }
             return false;
         }
         private string ParsePath(string path)
@@ -287,14 +315,17 @@ namespace NativeClientBackend
         public bool GoForwardDir()
         {
             // History moves reload the listing without catching errors; a folder that became
-            // unreachable throws to the caller.
+            // unreachable throws to the caller before the history or the current folder changes.
             if (NextDirs.Count > 0)
             {
-                string newDir = NextDirs.Pop();
+                string newDir = NextDirs.Peek();
+                FileNode files = GetDirFiles(newDir);
+                FolderNode folders = GetDirFolders(newDir);
+                NextDirs.Pop();
                 PreviousDirs.Push(_CurrentDir);
                 _CurrentDir = newDir;
-                CurrentDirFiles = GetDirFiles(newDir);
-                CurrentDirFolders = GetDirFolders(newDir);
+                CurrentDirFiles = files;
+                CurrentDirFolders = folders;
                 return true;
             }
             return false;
@@ -303,11 +334,14 @@ namespace NativeClientBackend
         {
             if (PreviousDirs.Count > 0)
             {
-                string newDir = PreviousDirs.Pop();
+                string newDir = PreviousDirs.Peek();
+                FileNode files = GetDirFiles(newDir);
+                FolderNode folders = GetDirFolders(newDir);
+                PreviousDirs.Pop();
                 NextDirs.Push(_CurrentDir);
                 _CurrentDir = newDir;
-                CurrentDirFiles = GetDirFiles(newDir);
-                CurrentDirFolders = GetDirFolders(newDir);
+                CurrentDirFiles = files;
+                CurrentDirFolders = folders;
                 return true;
             }
             return false;
@@ -343,9 +377,9 @@ namespace NativeClientBackend
             // Use input string to calculate MD5 hash
             using (MD5 md5 = MD5.Create())
             {
-                // ASCII maps every non-ASCII character to '?', so paths differing only in such
-                // characters share one cache file name.
-                byte[] inputBytes = System.Text.Encoding.ASCII.GetBytes(input);
+                // UTF-8 keeps non-ASCII characters apart and gives ASCII paths the same bytes as
+                // before.
+                byte[] inputBytes = System.Text.Encoding.UTF8.GetBytes(input);
                 byte[] hashBytes = md5.ComputeHash(inputBytes);
 
                 // Convert the byte array to hexadecimal string
@@ -461,7 +495,7 @@ namespace NativeClientBackend
             DirectoryInfo info = new DirectoryInfo(path);
             return new FolderMeta()
             {
-                Name = Path.GetDirectoryName(path),
+                Name = info.Name,
                 Created = info.CreationTime,
                 Modified = info.LastWriteTime,
                 Accessed = info.LastAccessTime,
@@ -473,8 +507,8 @@ namespace NativeClientBackend
             try
             {
                 // The enumerator is lazy, but creating it already checks access to the directory,
-                // which is all this test needs.
-                Directory.EnumerateFiles(path);
+                // which is all this test needs; disposing it closes the directory handle it opened.
+                Directory.EnumerateFiles(path).GetEnumerator().Dispose();
             }
             catch (UnauthorizedAccessException)
             {
@@ -488,9 +522,9 @@ namespace NativeClientBackend
         private string GetActiveFilter()
         {
             
-            // A single filter is selected automatically; with several, the index must be set
-            // before listing or -1 is used as an index.
-            if (Filters.Count == 1 && _FileTypeIndex == -1)
+            // An index outside the list, such as -1 before one is chosen or an index kept from a
+            // longer list, selects the first filter.
+            if (Filters.Count > 0 && (_FileTypeIndex < 0 || _FileTypeIndex >= Filters.Count))
             {
                 _FileTypeIndex = 0;
             }

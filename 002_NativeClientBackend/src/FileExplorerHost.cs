@@ -221,19 +221,22 @@ namespace NativeClientBackend
 					}
 				case "GetThumbnails":
 					{
-						this.ThumbnailsLoading = false;
-						this.ThumbnailsQueue.Clear();
-
 						sendMessage.Header = "GetThumbnailsResponse";
 						string[] Files = ((JArray)receivedMessage.Body["Files"]).ToObject<string[]>();
-						foreach(string file in Files)
-                        {
-							ThumbnailsQueue.Enqueue(file);
-                        }
+						// The loader dequeues under the same lock, so a single loader takes the files.
+						lock (this.ThumbnailsQueue)
+						{
+							this.ThumbnailsQueue.Clear();
+							foreach(string file in Files)
+							{
+								ThumbnailsQueue.Enqueue(file);
+							}
 
-						if (!ThumbnailsLoading)
-                        {
-							_ = Task.Run(() => LoadThumbnails());
+							if (!ThumbnailsLoading)
+							{
+								this.ThumbnailsLoading = true;
+								_ = Task.Run(() => LoadThumbnails());
+							}
 						}
 						
 						sendMessage.Body["Result"] = true;
@@ -350,7 +353,7 @@ namespace NativeClientBackend
 							break;
 						}
 
-						JArray files = (JArray)receivedMessage.Body["Files"];
+						JArray files = new JArray((JArray)receivedMessage.Body["Files"]);
                         for (int i = 0; i < files.Count; i++)
                         {
 							files[i] = this.fs.GetAbsPath((string)files[i]);
@@ -399,7 +402,7 @@ namespace NativeClientBackend
 							break;
 						}
 						
-						JArray folders = (JArray)receivedMessage.Body["Folders"];
+						JArray folders = new JArray((JArray)receivedMessage.Body["Folders"]);
 						for (int i = 0; i < folders.Count; i++)
 						{
 							folders[i] = this.fs.GetAbsPath((string)folders[i]);
@@ -546,26 +549,43 @@ namespace NativeClientBackend
 
 		void LoadThumbnails()
         {
-			this.ThumbnailsLoading = true;
-
-			while (ThumbnailsQueue.Count > 0)
+			while (true)
             {
 				Message msg = new Message();
 				msg.Header = "LoadedThumbnails";
 				List<string> files = new List<string>();
 
-                for (int i = 0; i < ThumbnailsPerMessage && ThumbnailsQueue.Count > 0; i++)
+				lock (this.ThumbnailsQueue)
 				{
-					files.Add(ThumbnailsQueue.Dequeue());
+					for (int i = 0; i < ThumbnailsPerMessage && ThumbnailsQueue.Count > 0; i++)
+					{
+						files.Add(ThumbnailsQueue.Dequeue());
+					}
+					// Cleared under the lock, so files queued after the last batch start a new loader.
+					if (files.Count == 0)
+					{
+						this.ThumbnailsLoading = false;
+						return;
+					}
 				}
 				msg.Body["Result"] = true;
 
-				msg.Body["Thumbnails"] = this.fs.GetThumbnails(files);
+				try
+				{
+					msg.Body["Thumbnails"] = this.fs.GetThumbnails(files);
+				}
+				catch (Exception)
+				{
+					// A failing batch ends this loader; the next request starts another.
+					lock (this.ThumbnailsQueue)
+					{
+						this.ThumbnailsLoading = false;
+					}
+					throw;
+				}
 
 				base.SendMessage(JObject.FromObject(msg));
 			}
-
-			this.ThumbnailsLoading = false;
 		}
 	}
 
