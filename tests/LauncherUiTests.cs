@@ -159,6 +159,20 @@ public class LauncherUiTests
         processLock.Verify(x => x.Release(), Times.Never);
     }
 
+    [Fact]
+    public void ProcessLock_LeftByAnOwnerThatEnded_IsTakenAndReleased()
+    {
+        Mutex? left = null;
+        var owner = new Thread(() => (left = new Mutex(false, "JoinIn_Launcher_2_Process_Lock")).WaitOne());
+        owner.Start();
+        owner.Join();
+
+        var leftBehind = new ProcessLock();
+        Assert.True(leftBehind.Lock());
+        leftBehind.Release();
+        left!.Dispose();
+    }
+
     [Theory]
     [InlineData(new[] { "--windowname=SA" }, true, true)]
     [InlineData(new[] { "--reloadAll" }, true, true)]

@@ -20,6 +20,11 @@ public class ProcessLock : IProcessLock
             mutex.WaitOne();
             return true;
         }
+        catch (AbandonedMutexException)
+        {
+            // The wait still hands over the mutex that its last owner left behind.
+            return true;
+        }
         catch (Exception)
         {
             return false;
