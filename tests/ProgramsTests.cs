@@ -42,6 +42,6 @@ public class ProgramsTests
         File.SetUnixFileMode(recorder, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
 
         Assert.Equal(0, Support.Run("mono", folder, [shim, "--windowname=SA", "two words"]).Code);
-        Assert.Equal(["--windowname=SA", "two", "words"], WaitForLines(Path.Combine(application, "args.txt")));
+        Assert.Equal(["--windowname=SA", "two words"], WaitForLines(Path.Combine(application, "args.txt")));
     }
 }

@@ -16,10 +16,11 @@ namespace JoinInLauncherDummy
             }
 
             var argument = "";
-            // Arguments are joined with single spaces, unquoted, leaving one trailing space.
+            // Arguments are joined with single spaces, leaving one trailing space; one holding a
+            // space is quoted so that it arrives whole.
             foreach (string item in args)
             {
-                argument += item + " ";
+                argument += (item.Contains(" ") ? "\"" + item + "\"" : item) + " ";
             }
             Process.Start(path, argument);
         }
