@@ -63,6 +63,7 @@ namespace JoinIn.ScreenCapture.Helpers
                 g.DrawImage(source, new System.Drawing.Rectangle(0, 0, source.Width, source.Height),
                             0, 0, source.Width, source.Height, GraphicsUnit.Pixel, imageAttributes);
                 g.Dispose();
+                imageAttributes.Dispose();
 
                 return newImage;
             }

@@ -282,7 +282,7 @@ namespace JoinIn.ScreenCapture.Model
             }
 
             if (saveTemp)
-                result.Save("result.png");
+                result.Save(Path.Combine(tempPath, "result.png"));
 
             ImageHelper.CopyToClipboard(result);
 
@@ -302,7 +302,8 @@ namespace JoinIn.ScreenCapture.Model
 
             try
             {
-                Bitmap image = ImageHelper.ConvertToBlackAndWhite(tryInverted ? ImageHelper.InvertColors(screenshot) : screenshot, false);
+                using Bitmap inverted = tryInverted ? ImageHelper.InvertColors(screenshot) : null;
+                using Bitmap image = ImageHelper.ConvertToBlackAndWhite(tryInverted ? inverted : screenshot, false);
 
                 if (saveBW)
                     image.Save(Path.Combine(tempPath, "bw" + (tryInverted ? "I" : "") + ".png"));
