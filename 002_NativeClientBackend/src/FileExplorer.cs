@@ -377,8 +377,8 @@ namespace NativeClientBackend
             // Use input string to calculate MD5 hash
             using (MD5 md5 = MD5.Create())
             {
-                // UTF-8 keeps non-ASCII characters apart and gives ASCII paths the same bytes as
-                // before.
+                // UTF-8, so paths that differ only in non-ASCII characters get cache names of their
+                // own.
                 byte[] inputBytes = System.Text.Encoding.UTF8.GetBytes(input);
                 byte[] hashBytes = md5.ComputeHash(inputBytes);
 
