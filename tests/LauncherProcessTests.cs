@@ -9,7 +9,7 @@ using Xunit;
 namespace JoinIn.Tests;
 
 /// <summary>
-/// 006's update job: LauncherProcess put together as its Program does, against the config server stand-in
+/// The update job of JoinInLauncher2.Common: LauncherProcess put together as its Program does, against the config server stand-in
 /// (stubs/configserver/server.py) serving a temporary folder; the program data folder is a temporary one.
 /// </summary>
 public sealed class LauncherProcessTests : IDisposable
@@ -22,7 +22,7 @@ public sealed class LauncherProcessTests : IDisposable
     private Process? server;
     private string baseUrl = "";
 
-    private static string NewFolder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "joinin-006-" + Guid.NewGuid().ToString("N"))).FullName;
+    private static string NewFolder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "joinin-update-" + Guid.NewGuid().ToString("N"))).FullName;
 
     private string Local(string path) => Path.Combine(programData, "renrenia", path);
 

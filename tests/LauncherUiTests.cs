@@ -10,7 +10,7 @@ using Moq;
 
 namespace JoinIn.Tests;
 
-/// <summary>004's plain classes: the startup decision, the update run and the browser's start.</summary>
+/// <summary>The launcher's plain classes: the startup decision, the update run and the browser's start.</summary>
 public class LauncherUiTests
 {
     private readonly string programData = Directory.CreateTempSubdirectory().FullName;
@@ -212,9 +212,9 @@ public class LauncherUiTests
     [Fact]
     public void StartupUri_NamesAPageOfTheBuiltLauncher()
     {
-        var startupUri = Regex.Match(File.ReadAllText(Path.Combine(Support.Root, "004_JoinInLauncher2", "src", "App.xaml")), "StartupUri=\"([^\"]+)\"").Groups[1].Value;
+        var startupUri = Regex.Match(File.ReadAllText(Path.Combine(Support.Root, "JoinInLauncher2", "src", "App.xaml")), "StartupUri=\"([^\"]+)\"").Groups[1].Value;
         var assembly = new System.Runtime.Loader.AssemblyLoadContext(null, true)
-            .LoadFromAssemblyPath(Path.Combine(Support.Output("004_JoinInLauncher2", "net10.0-windows"), "JoinInLauncher.dll"));
+            .LoadFromAssemblyPath(Path.Combine(Support.Output("JoinInLauncher2", "net10.0-windows"), "JoinInLauncher.dll"));
         using var resources = new System.Resources.ResourceReader(assembly.GetManifestResourceStream("JoinInLauncher.g.resources")!);
 
         Assert.Contains(Path.ChangeExtension(startupUri, ".baml").ToLowerInvariant(), resources.Cast<System.Collections.DictionaryEntry>().Select(x => (string)x.Key));

@@ -10,7 +10,7 @@ using Xunit;
 namespace JoinIn.Tests;
 
 /// <summary>
-/// The 002 native-messaging host, built, run under Mono and spoken to as the browser does: a 4-byte
+/// The native-messaging host (NativeClientBackend), built, run under Mono and spoken to as the browser does: a 4-byte
 /// little-endian length, then UTF-8 JSON. HOME is a temp folder holding Desktop (the start folder)
 /// and the credential file; thumbnails go to CommonApplicationData, /usr/share under Mono.
 /// </summary>
@@ -32,7 +32,7 @@ public sealed class NativeClientBackendTests : IDisposable
         WriteBmp(Path.Combine(pics, "wide.bmp"), 512, 256);
         File.WriteAllText(Path.Combine(pics, "note.txt"), "hello");
 
-        var info = new ProcessStartInfo("mono") { WorkingDirectory = Support.Output("002_NativeClientBackend", "net48"), RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
+        var info = new ProcessStartInfo("mono") { WorkingDirectory = Support.Output("NativeClientBackend", "net48"), RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
         info.ArgumentList.Add("NativeClientBackend.exe");
         info.Environment["HOME"] = Path.Combine(temp, "home");
         info.Environment.Remove("XDG_CONFIG_HOME");

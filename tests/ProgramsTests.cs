@@ -1,6 +1,6 @@
 namespace JoinIn.Tests;
 
-/// <summary>001 and the launcher shim, run as built under their runtimes.</summary>
+/// <summary>JoinInLauncher2.Browser and the launcher shim, run as built under their runtimes.</summary>
 public class ProgramsTests
 {
     private static string[] WaitForLines(string file)
@@ -16,7 +16,7 @@ public class ProgramsTests
     [Fact]
     public void BrowserLauncher_PassesEveryArgumentUnchanged()
     {
-        var output = Support.Output("001_JoinInLauncher2Browser", "net10.0");
+        var output = Support.Output("JoinInLauncher2.Browser", "net10.0");
         var recorded = Path.Combine(output, "joininbrowser.args");
         File.Delete(recorded);
 
@@ -31,7 +31,7 @@ public class ProgramsTests
     {
         var folder = Directory.CreateTempSubdirectory().FullName;
         var shim = Path.Combine(folder, "JoinInLauncherDummy.exe");
-        File.Copy(Path.Combine(Support.Output("004_JoinInLauncher2/src/JoinInLauncherDummy", "net48"), "JoinInLauncherDummy.exe"), shim);
+        File.Copy(Path.Combine(Support.Output("JoinInLauncher2/src/JoinInLauncherDummy", "net48"), "JoinInLauncherDummy.exe"), shim);
         Environment.SetEnvironmentVariable("MONO_IOMAP", "all");
 
         Assert.Equal(0, Support.Run("mono", folder, [shim, "--reloadAll"]).Code);

@@ -4,13 +4,13 @@ using Xunit;
 namespace JoinIn.Tests;
 
 /// <summary>
-/// 003 machine registration, run under mono on the X display of the environment from a folder holding
+/// RegisterMgr's machine registration, run under mono on the X display of the environment from a folder holding
 /// Join-In/Application/joininbrowser.exe (Mono's ProgramFiles is ""). No licence server answers here.
 /// </summary>
 [Collection("X display")]
 public class RegisterMgrTests
 {
-    private static readonly string Exe = Path.Combine(Support.Output("003_RegisterMgr", "net48"), "RegisterMgr.exe");
+    private static readonly string Exe = Path.Combine(Support.Output("RegisterMgr", "net48"), "RegisterMgr.exe");
 
     /// <summary>The browser's stand-in, which prints the machine id.</summary>
     private static void PlaceBrowser(string dir)

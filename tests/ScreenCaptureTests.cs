@@ -4,14 +4,14 @@ using Xunit;
 namespace JoinIn.Tests;
 
 /// <summary>
-/// 005 screen capture, run under mono on the X display of the environment. A small X client shows a
+/// JoinIn.ScreenCapture's screen capture, run under mono on the X display of the environment. A small X client shows a
 /// dark 800×600 window at (40,30), focused, with a light 400×300 panel at (140,110) on the screen, and
 /// owns the clipboard with a text.
 /// </summary>
 [Collection("X display")]
 public class ScreenCaptureTests : IClassFixture<ScreenCaptureTests.PanelScreen>
 {
-    private static readonly string Exe = Path.Combine(Support.Output("005_JoinInScreenCapture", "net48"), "JoinInScreenCapture.exe");
+    private static readonly string Exe = Path.Combine(Support.Output("JoinIn.ScreenCapture", "net48"), "JoinInScreenCapture.exe");
     private static readonly string DataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "renrenia");
     private readonly string dir = Directory.CreateTempSubdirectory("capture").FullName;
 

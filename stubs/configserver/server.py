@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-# Stand-in for the config/file server that 006's LauncherProcess updates from (another program).
+# Stand-in for the config/file server that JoinInLauncher2.Common's LauncherProcess updates from (another program).
 # Serves a folder given to it on 127.0.0.1:
 #   versions.txt                lines "kind | name | version" (a pageset: "pageset | application | type | version");
 #                               kind is config, file, extension or pageset; "#" starts a comment line
@@ -176,7 +176,7 @@ def handler_for(served):
 
 
 def main():
-    parser = argparse.ArgumentParser(description="Config/file server stand-in for the 006 update job")
+    parser = argparse.ArgumentParser(description="Config/file server stand-in for the launcher's update job")
     parser.add_argument("--port", type=int, default=8080, help="port on 127.0.0.1 (0: any free one)")
     parser.add_argument("--root", required=True, help="the served folder")
     args = parser.parse_args()
