@@ -84,12 +84,12 @@ namespace NativeClientBackend
         {
             if (Directory.Exists(ThumbnailPath))
             {
-                foreach (var thumnail in Directory.EnumerateFiles(ThumbnailPath))
+                foreach (var thumbnail in Directory.EnumerateFiles(ThumbnailPath))
                 {
                     // A preview still in use stays; an exception here would end the process.
                     try
                     {
-                        File.Delete(thumnail);
+                        File.Delete(thumbnail);
                     }
                     catch (IOException)
                     {
@@ -286,7 +286,7 @@ namespace NativeClientBackend
             {
                 _LastError = "Access denied";
             }
-            catch (System.IO.IOException)
+            catch (IOException)
             {
                 _LastError = "Path is file";
             }
@@ -379,7 +379,7 @@ namespace NativeClientBackend
             {
                 // UTF-8, so paths that differ only in non-ASCII characters get cache names of their
                 // own.
-                byte[] inputBytes = System.Text.Encoding.UTF8.GetBytes(input);
+                byte[] inputBytes = Encoding.UTF8.GetBytes(input);
                 byte[] hashBytes = md5.ComputeHash(inputBytes);
 
                 // Convert the byte array to hexadecimal string

@@ -87,33 +87,33 @@ namespace NativeClientBackend
 							break;
 						}
 						_ = this.DialogHealthCheck(5000).ConfigureAwait(false);
-						JObject jo = JObject.Parse(msg.content);
+						JObject dialogParameters = JObject.Parse(msg.content);
 						sendMessage.Body["Result"] = true;
 						sendMessage.Body["IsDialog"] = true;
-						sendMessage.Body["FileTypeIndex"] = (int)jo["FileTypeIndex"] - 1;
-						fs.FileTypeIndex = (int)jo["FileTypeIndex"] - 1;
-						sendMessage.Body["Filters"] = jo["Filters"];
-						fs.SetFilters(((JArray)jo["Filters"]).ToObject<FilterSpec[]>());
+						sendMessage.Body["FileTypeIndex"] = (int)dialogParameters["FileTypeIndex"] - 1;
+						fs.FileTypeIndex = (int)dialogParameters["FileTypeIndex"] - 1;
+						sendMessage.Body["Filters"] = dialogParameters["Filters"];
+						fs.SetFilters(((JArray)dialogParameters["Filters"]).ToObject<FilterSpec[]>());
 
-						string CurrentFolder = (string)jo["CurrentFolder"];
-						if (CurrentFolder == "")
+						string currentFolder = (string)dialogParameters["CurrentFolder"];
+						if (currentFolder == "")
                         {
-							CurrentFolder = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
+							currentFolder = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
                         }
-						sendMessage.Body["CurrentFolder"] = CurrentFolder;
-						dialogType = jo["DialogType"].ToString();
+						sendMessage.Body["CurrentFolder"] = currentFolder;
+						dialogType = dialogParameters["DialogType"].ToString();
 						
-						sendMessage.Body["DialogType"] = jo["DialogType"].ToString();
-						sendMessage.Body["Title"] = jo["Title"];
-						sendMessage.Body["FileNameText"] = jo["FileNameText"];
-						sendMessage.Body["OkButtonLabel"] = jo["OkButtonLabel"];
-						sendMessage.Body["DefaultExtension"] = jo["DefaultExtension"];
-						sendMessage.Body["OverwritePrompt"] = jo["OverwritePrompt"];
-						sendMessage.Body["PickFolders"] = jo["PickFolders"];
-						sendMessage.Body["AllowMultiSelect"] = jo["AllowMultiSelect"];
-						sendMessage.Body["HidePinnedPlaces"] = jo["HidePinnedPlaces"];
-						sendMessage.Body["ForceShowHidden"] = jo["ForceShowHidden"];
-						sendMessage.Body["NoReadOnlyReturn"] = jo["NoReadOnlyReturn"];
+						sendMessage.Body["DialogType"] = dialogParameters["DialogType"].ToString();
+						sendMessage.Body["Title"] = dialogParameters["Title"];
+						sendMessage.Body["FileNameText"] = dialogParameters["FileNameText"];
+						sendMessage.Body["OkButtonLabel"] = dialogParameters["OkButtonLabel"];
+						sendMessage.Body["DefaultExtension"] = dialogParameters["DefaultExtension"];
+						sendMessage.Body["OverwritePrompt"] = dialogParameters["OverwritePrompt"];
+						sendMessage.Body["PickFolders"] = dialogParameters["PickFolders"];
+						sendMessage.Body["AllowMultiSelect"] = dialogParameters["AllowMultiSelect"];
+						sendMessage.Body["HidePinnedPlaces"] = dialogParameters["HidePinnedPlaces"];
+						sendMessage.Body["ForceShowHidden"] = dialogParameters["ForceShowHidden"];
+						sendMessage.Body["NoReadOnlyReturn"] = dialogParameters["NoReadOnlyReturn"];
 
 					}
 					else
@@ -222,12 +222,12 @@ namespace NativeClientBackend
 				case "GetThumbnails":
 					{
 						sendMessage.Header = "GetThumbnailsResponse";
-						string[] Files = ((JArray)receivedMessage.Body["Files"]).ToObject<string[]>();
+						string[] files = ((JArray)receivedMessage.Body["Files"]).ToObject<string[]>();
 						// The loader dequeues under the same lock, so a single loader takes the files.
 						lock (this.ThumbnailsQueue)
 						{
 							this.ThumbnailsQueue.Clear();
-							foreach(string file in Files)
+							foreach(string file in files)
 							{
 								ThumbnailsQueue.Enqueue(file);
 							}
@@ -240,7 +240,7 @@ namespace NativeClientBackend
 						}
 						
 						sendMessage.Body["Result"] = true;
-						sendMessage.Body["Description"] = string.Format("{0} thumbnails requested", Files.Length);
+						sendMessage.Body["Description"] = string.Format("{0} thumbnails requested", files.Length);
 						break;
 					}
 				case "GetFilesSize":
@@ -369,7 +369,7 @@ namespace NativeClientBackend
 
 						string dataToSend = contents.ToString(Newtonsoft.Json.Formatting.None);
 
-						if (dataToSend.Length >= 100000)
+						if (dataToSend.Length >= ProcessCommunicator.ProcessCommunicatorClient.MaxContentLength)
 						{
 							sendMessage.Body["Result"] = false;
 							sendMessage.Body["Description"] = "Paths too long";
@@ -416,7 +416,7 @@ namespace NativeClientBackend
 						};
 						string dataToSend = contents.ToString(Newtonsoft.Json.Formatting.None);
 						
-						if (dataToSend.Length >= 100000)
+						if (dataToSend.Length >= ProcessCommunicator.ProcessCommunicatorClient.MaxContentLength)
 						{
 							sendMessage.Body["Result"] = false;
 							sendMessage.Body["Description"] = "Paths too long";
@@ -456,7 +456,7 @@ namespace NativeClientBackend
 
 						string dataToSend = contents.ToString(Newtonsoft.Json.Formatting.None);
 
-						if (dataToSend.Length >= 100000)
+						if (dataToSend.Length >= ProcessCommunicator.ProcessCommunicatorClient.MaxContentLength)
 						{
 							sendMessage.Body["Result"] = false;
 							sendMessage.Body["Description"] = "Paths too long";

@@ -3,7 +3,7 @@ using System;
 namespace NativeClientBackend
 {
     /// <summary>
-    /// Per-folder details; Name holds the parent directory path, not the folder name.
+    /// Per-folder details; Name holds the folder's own name.
     /// </summary>
     internal class FolderMeta
     {
