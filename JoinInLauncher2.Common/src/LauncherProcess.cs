@@ -62,8 +62,8 @@ public class LauncherProcess
   {
     try
     {
-      var json = GetLocalPath(RenreniaFiles.ConfigRecord);
-      using var stream = fileIo.Read(json);
+      var path = GetLocalPath(RenreniaFiles.ConfigRecord);
+      using var stream = fileIo.Read(path);
       var config = JObject.Parse(stream.GetString());
 
       return new ConfigRecord(config, RecordSource.Local);

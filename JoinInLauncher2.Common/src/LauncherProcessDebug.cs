@@ -109,10 +109,6 @@ public class LauncherProcessDebug : LauncherProcess
   public override bool DownloadZipFile(TrackedFile serverFileRecord, TrackedFile localFileRecord)
   {
     var zipLocation = localFileRecord.Location + ".zip";
-    if (zipLocation == null)
-    {
-      return false;
-    }
 
     for (var i = 0; i < DOWNLOAD_ATTEMPTS; ++i)
     {

@@ -41,9 +41,7 @@ public static class Constants
     public static class RenreniaUrls
     {
         public static string ApiPrefix { get; } = "/renrenia";
-#pragma warning disable CA1308
         public static string ConfigRecord { get; } = ApiPrefix + "/v1/configurations/{0}/version";
-#pragma warning restore CA1308
     }
     public static class Flags
     {

@@ -5,7 +5,7 @@ namespace JoinInLauncher2.Common.Services;
 
 public interface IDownloadLogger
 {
-    void LogDownload(string fileName, bool isSuccesful);
+    void LogDownload(string fileName, bool isSuccessful);
 }
 
 public class DownloadLogger : IDownloadLogger
@@ -20,11 +20,11 @@ public class DownloadLogger : IDownloadLogger
         this.currentTime = currentTime;
         this.identifier = identifier;
     }
-    public void LogDownload(string fileName, bool isSuccesful)
+    public void LogDownload(string fileName, bool isSuccessful)
     {
         var currentTime = this.currentTime.Get();
         var currentTimeString = currentTime.ToString(Constants.DateTimeFormats.Simple);
-        var outcome = isSuccesful ? "Downloaded" : "Failed to Download";
+        var outcome = isSuccessful ? "Downloaded" : "Failed to Download";
         logger.Log(identifier, currentTimeString, outcome, fileName);
     }
 }

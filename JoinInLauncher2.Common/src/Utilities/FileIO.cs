@@ -12,8 +12,7 @@ public class FileIO : IFileIO
       return new MemoryStream();
     }
 
-    var fileStream = File.OpenRead(filePath);
-    return fileStream;
+    return File.OpenRead(filePath);
   }
 
   public IEnumerable<(string, Stream)> ReadFolder(string folderPath)
@@ -28,9 +27,9 @@ public class FileIO : IFileIO
     // Try/Catch to ensure all streams are closed (Relying on user to know which ones to close)
     try
     {
-      foreach (var directory in Directory.EnumerateFiles(folderPath, "*", SearchOption.AllDirectories))
+      foreach (var file in Directory.EnumerateFiles(folderPath, "*", SearchOption.AllDirectories))
       {
-        result.Add((directory, Read(directory)));
+        result.Add((file, Read(file)));
       }
     }
     catch (Exception)

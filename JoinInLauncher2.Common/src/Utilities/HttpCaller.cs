@@ -43,10 +43,8 @@ public class HttpCaller : IHttpCaller
       };
 
       getTask.Wait();
-      using var tmpStream = getTask.Result;
-      var returnStream = tmpStream.CloneStream();
-
-      return returnStream;
+      using var responseStream = getTask.Result;
+      return responseStream.CloneStream();
     });
 
     return requestTask;

@@ -3,7 +3,7 @@ using System.Diagnostics.CodeAnalysis;
 
 namespace JoinInLauncher2.Common.Utilities;
 
-[ExcludeFromCodeCoverage(Justification = "Has external dependecies, no long term value")]
+[ExcludeFromCodeCoverage(Justification = "Has external dependencies, no long term value")]
 public class ProcessHandler : IProcessHandler
 {
     public void RunProcess(string filePath, params string[] args)
