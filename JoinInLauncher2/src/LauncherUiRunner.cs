@@ -20,18 +20,18 @@ namespace JoinInLauncher2
         private readonly IArguementManager arguementManager;
         private readonly IFileEnvironment fileEnvironment;
         private readonly IFileIO fileIO;
-        private readonly IMachineDetails machineId;
+        private readonly IMachineDetails machineDetails;
         private readonly IProcessHandler processHandler;
         private readonly IProcessLock processLock;
 
-        public LauncherUiRunner(LauncherProcess process, IAppConfig appConfig, IArguementManager arguementManager, IFileEnvironment fileEnvironment, IFileIO fileIO, IMachineDetails machineId, IProcessHandler processHandler, IProcessLock processLock) 
+        public LauncherUiRunner(LauncherProcess process, IAppConfig appConfig, IArguementManager arguementManager, IFileEnvironment fileEnvironment, IFileIO fileIO, IMachineDetails machineDetails, IProcessHandler processHandler, IProcessLock processLock) 
         {
             this.process = process;
             this.appConfig = appConfig;
             this.arguementManager = arguementManager;
             this.fileEnvironment = fileEnvironment;
             this.fileIO = fileIO;
-            this.machineId = machineId;
+            this.machineDetails = machineDetails;
             this.processHandler = processHandler;
             this.processLock = processLock;
         }
@@ -94,7 +94,7 @@ namespace JoinInLauncher2
             // otherwise.
             if (appConfig.Token != null)
             {
-                args = args.Append(Flags.OldMachineId + machineId.Id);
+                args = args.Append(Flags.OldMachineId + machineDetails.Id);
             }
 
             args = args.Append("--disable-gpu-compositing");

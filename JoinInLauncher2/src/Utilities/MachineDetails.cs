@@ -40,13 +40,11 @@ namespace JoinInLauncher2.Utilities
                 return GetIdFromBrowser();
             }
 
-            var id = new DeviceId.DeviceIdBuilder()
+            return new DeviceId.DeviceIdBuilder()
                     .AddProcessorId()
                     .AddMotherboardSerialNumber()
                     .AddSystemDriveSerialNumber()
                     .ToString();
-
-            return id;
         }
 
         private static string GetIdFromBrowser()
@@ -74,16 +72,16 @@ namespace JoinInLauncher2.Utilities
             {
                 if (names.Count == 0)
                 {
-                    var mc = new ManagementClass("Win32_ComputerSystemProduct");
+                    var computerSystemProduct = new ManagementClass("Win32_ComputerSystemProduct");
 
                     // With no product instances, an empty list is returned.
-                    if (mc.GetInstances().Count == 0)
+                    if (computerSystemProduct.GetInstances().Count == 0)
                     {
                         return names;
                     }
 
-                    var mbNameObjects = mc.GetInstances().Cast<ManagementObject>();
-                    foreach (var item in mbNameObjects)
+                    var products = computerSystemProduct.GetInstances().Cast<ManagementObject>();
+                    foreach (var item in products)
                     {
                         var name = item["Name"]?.ToString();
                         if (name != null)
