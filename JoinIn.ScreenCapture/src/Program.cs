@@ -6,11 +6,8 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
-using JIModel = JoinIn.ScreenCapture.Model;
 using static System.Console;
-using static System.Net.Mime.MediaTypeNames;
 using static JoinIn.ScreenCapture.Model.ScreenCapturer;
-using System.Drawing.Drawing2D;
 using JoinIn.ScreenCapture.Helpers;
 
 namespace JoinIn.ScreenCapture
@@ -43,9 +40,6 @@ namespace JoinIn.ScreenCapture
 
         [EditorBrowsable(EditorBrowsableState.Never)]
         private static String _tempPath;
-
-        [EditorBrowsable(EditorBrowsableState.Never)]
-        private static String _tempPath2;
 
         [EditorBrowsable(EditorBrowsableState.Never)]
         private static String _iniPath;
@@ -304,7 +298,7 @@ namespace JoinIn.ScreenCapture
         {
             try
             {
-                System.IO.File.Delete(_logFilePath);
+                File.Delete(_logFilePath);
             }
             catch (Exception ex)
             {
@@ -321,12 +315,12 @@ namespace JoinIn.ScreenCapture
             {
                 if (sameline)
                 {
-                    System.IO.File.AppendAllText(_logFilePath, message ?? "", Encoding.UTF8);
+                    File.AppendAllText(_logFilePath, message ?? "", Encoding.UTF8);
                     Write(message);
                 }
                 else
                 {
-                    System.IO.File.AppendAllText(_logFilePath, Environment.NewLine + message, Encoding.UTF8);
+                    File.AppendAllText(_logFilePath, Environment.NewLine + message, Encoding.UTF8);
                     WriteLine(message);
                 }
             }
@@ -339,7 +333,7 @@ namespace JoinIn.ScreenCapture
         {
             try
             {
-                System.IO.File.AppendAllText(_logFilePath, $"{Environment.NewLine}{e}", Encoding.UTF8);
+                File.AppendAllText(_logFilePath, $"{Environment.NewLine}{e}", Encoding.UTF8);
                 Console.Error.WriteLine(e);
             }
             catch (Exception ex)
@@ -359,7 +353,7 @@ namespace JoinIn.ScreenCapture
                     // Reads the file version of the entry assembly. Any failure, including a
                     // missing attribute that causes a null dereference, falls back to the fixed
                     // string below.
-                    return System.Reflection.Assembly.GetEntryAssembly().GetCustomAttributes(typeof(AssemblyFileVersionAttribute)).OfType<AssemblyFileVersionAttribute>().FirstOrDefault().Version;
+                    return Assembly.GetEntryAssembly().GetCustomAttributes(typeof(AssemblyFileVersionAttribute)).OfType<AssemblyFileVersionAttribute>().FirstOrDefault().Version;
                 }
                 catch (Exception)
                 {

@@ -46,7 +46,7 @@ namespace JoinIn.ScreenCapture.Helpers
 
                 // Maps each RGB channel c to 1 − c and keeps alpha, which gives a photographic
                 // negative.
-                System.Drawing.Imaging.ColorMatrix colorMatrix = new System.Drawing.Imaging.ColorMatrix(
+                ColorMatrix colorMatrix = new ColorMatrix(
                    new float[][]
                    {
                             new float[] {-1, 0, 0, 0, 0},
@@ -56,7 +56,7 @@ namespace JoinIn.ScreenCapture.Helpers
                             new float[] {1, 1, 1, 0, 1}
                    });
 
-                ImageAttributes imageAttributes = new System.Drawing.Imaging.ImageAttributes();
+                ImageAttributes imageAttributes = new ImageAttributes();
 
                 imageAttributes.SetColorMatrix(colorMatrix);
 

@@ -108,10 +108,10 @@ namespace JoinIn.ScreenCapture.Model
             {
                 Program.Log("Automatic Capture.");
 
-                Rect rectG3 = new();
-                GetWindowRect(GetForegroundWindow(), ref rectG3);
+                Rect windowRect = new();
+                GetWindowRect(GetForegroundWindow(), ref windowRect);
 
-                var image = ImageHelper.TakeScreenshot(new System.Drawing.Rectangle(rectG3.Left, rectG3.Top, rectG3.Right - rectG3.Left, rectG3.Bottom - rectG3.Top));
+                var image = ImageHelper.TakeScreenshot(new System.Drawing.Rectangle(windowRect.Left, windowRect.Top, windowRect.Right - windowRect.Left, windowRect.Bottom - windowRect.Top));
 
                 if (image is null)
                     return false;
@@ -205,7 +205,7 @@ namespace JoinIn.ScreenCapture.Model
 
             Bitmap result = null;
 
-            Program.Log($"Pass 1.");
+            Program.Log("Pass 1.");
             var success1 = CaptureVisualShape(image, out var screenshot1, false, false, saveTemp, tempPath);
 
             if (saveTemp)
@@ -213,7 +213,7 @@ namespace JoinIn.ScreenCapture.Model
 
             Program.Log($"Data{(success1 ? " " : " not ")}found on Pass 1.");
 
-            Program.Log($"Pass 2.");
+            Program.Log("Pass 2.");
             var success2 = CaptureVisualShape(image, out var screenshot2, true, false, saveTemp, tempPath);
 
             if (saveTemp)
@@ -230,7 +230,7 @@ namespace JoinIn.ScreenCapture.Model
             }
             else if (!success1 && !success2)
             {
-                Program.Log($"Pass 3.");
+                Program.Log("Pass 3.");
                 var success3 = CaptureVisualShape(image, out var screenshot3, false, true, saveTemp, tempPath);
 
                 if (saveTemp)
@@ -238,7 +238,7 @@ namespace JoinIn.ScreenCapture.Model
 
                 Program.Log($"Data{(success3 ? " " : " not ")}found on Pass 3.");
 
-                Program.Log($"Pass 4.");
+                Program.Log("Pass 4.");
                 var success4 = CaptureVisualShape(image, out var screenshot4, true, true, saveTemp, tempPath);
 
                 if (saveTemp)
@@ -341,12 +341,12 @@ namespace JoinIn.ScreenCapture.Model
                         {
                             if (checkShape && shapeChecker.CheckPolygonSubType(cornerPoints) != PolygonSubType.Rectangle)
                                 continue;
-                            var minax = cornerPoints.Min(x => x.X);
-                            var maxax = cornerPoints.Max(x => x.X);
-                            var minay = cornerPoints.Min(x => x.Y);
-                            var maxay = cornerPoints.Max(x => x.Y);
-                            var width = maxax - minax;
-                            var height = maxay - minay;
+                            var left = cornerPoints.Min(x => x.X);
+                            var right = cornerPoints.Max(x => x.X);
+                            var top = cornerPoints.Min(x => x.Y);
+                            var bottom = cornerPoints.Max(x => x.Y);
+                            var width = right - left;
+                            var height = bottom - top;
                             var newArea = width * height;
 
                             if (newArea > area)
@@ -359,10 +359,10 @@ namespace JoinIn.ScreenCapture.Model
                                     continue;
                                 found = true;
                                 area = newArea;
-                                minX = minax;
-                                maxX = maxax;
-                                minY = minay;
-                                maxY = maxay;
+                                minX = left;
+                                maxX = right;
+                                minY = top;
+                                maxY = bottom;
                             }
                         }
                 }
