@@ -17,9 +17,9 @@ namespace License_Manager.SelectionWindow
         {
             // Loops through the computer names and converts them to ComputerNameCheckbox object.
             CheckboxList = new List<ComputerNameCheckbox>();
-            foreach (var cname in computerNames)
+            foreach (var computerName in computerNames)
             {
-                CheckboxList.Add(new ComputerNameCheckbox(false, cname));
+                CheckboxList.Add(new ComputerNameCheckbox(false, computerName));
             }
             // The list is built before InitializeComponent, so it exists before any control or
             // click handler can touch it.
@@ -55,12 +55,11 @@ namespace License_Manager.SelectionWindow
         /// </summary>
         private void OnComputerNameClick(object sender, RoutedEventArgs e)
         {
-            // Despite its name, this is true only when every box is ticked, so Select All mirrors
-            // a full selection; an empty list counts as all ticked.
-            var anyUnchecked = CheckboxList.All(checkbox => checkbox.IsChecked);
-            MasterCheckbox.IsChecked = anyUnchecked; // Un-Marks the MasterCheckbox anytime a Individual PC checkbox is changed to unchecked state.
-            var anychecked = CheckboxList.Any(checkbox => checkbox.IsChecked); // Checks if any checkbox is ticked <-- This is used to let/block the user from approving the selection.
-            ConfirmButton.IsEnabled = anychecked; //  Confirm button will be be enabled if any of the Checkbox is ticked, if all checkbox are not ticked it'll be disabled.
+            // Select All mirrors a full selection; an empty list counts as all ticked.
+            var allChecked = CheckboxList.All(checkbox => checkbox.IsChecked);
+            MasterCheckbox.IsChecked = allChecked; // Un-Marks the MasterCheckbox anytime a Individual PC checkbox is changed to unchecked state.
+            var anyChecked = CheckboxList.Any(checkbox => checkbox.IsChecked); // Checks if any checkbox is ticked <-- This is used to let/block the user from approving the selection.
+            ConfirmButton.IsEnabled = anyChecked; //  Confirm button will be be enabled if any of the Checkbox is ticked, if all checkbox are not ticked it'll be disabled.
         }
         private void OnMasterCheckboxClick(object sender, RoutedEventArgs e)
         {
