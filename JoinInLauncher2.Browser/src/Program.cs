@@ -8,20 +8,20 @@ class Program
 {
     static void Main(string[] args)
     {
-        var wim = new Process();
+        var browser = new Process();
 
         // BaseDirectory is the launcher's own folder, not the working directory.
-        wim.StartInfo.FileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "joininbrowser.exe");
+        browser.StartInfo.FileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "joininbrowser.exe");
         if (args.Length > 0)
         {
             foreach (var arg in args)
             {
                 // ArgumentList quotes each argument separately, so values containing spaces reach
                 // the child unchanged.
-                wim.StartInfo.ArgumentList.Add(arg);
+                browser.StartInfo.ArgumentList.Add(arg);
             }
         }
 
-        wim.Start();
+        browser.Start();
     }
 }

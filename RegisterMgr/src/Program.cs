@@ -165,8 +165,8 @@ namespace RegisterMgr
             {
                 return;
             }
-            System.Timers.Timer aTimer = new System.Timers.Timer(time) { AutoReset = false };
-            aTimer.Elapsed += (sender, e) =>
+            System.Timers.Timer closeTimer = new System.Timers.Timer(time) { AutoReset = false };
+            closeTimer.Elapsed += (sender, e) =>
             {
                 IntPtr hWnd = FindWindowByCaption(IntPtr.Zero, caption);
                 if (hWnd.ToInt32() != 0)
@@ -174,7 +174,7 @@ namespace RegisterMgr
                     PostMessage(hWnd, WM_CLOSE, 0, 0);
                 }
             };
-            aTimer.Enabled = true;
+            closeTimer.Enabled = true;
             MessageBox.Show(message, caption);
         }
 
